@@ -5,6 +5,9 @@ using Il2CppSLZ.VRMK;
 using UnityEngine;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
 
+[assembly: MelonLoader.MelonInfo(typeof(QuestFreecam.FreecamController), "QuestFreecam", "1.0.0", null)]
+[assembly: MelonLoader.MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace QuestFreecam;
 
 /// <summary>
@@ -174,14 +177,14 @@ public sealed class FreecamController : MelonLoader.MelonMod
             var binding = mounted.Binding;
             // While mounted, only an exact camera match counts as a replacement, so a loose
             // substring hit cannot drop the camera.
-            var replacement = RigBinding.FindCamera(binding.Manager, binding.Controls, allowSubstring: false);
+            var replacement = RigBinding.FindCamera(binding.Manager, binding.Controls, allowMainCamera: false);
             if (Native.Alive(replacement) && !Native.Same(replacement, binding.Camera))
                 Reset("the game supplied a replacement headset camera");
             return;
         }
         // Substring matching is allowed only after _fallbackAt: 5 seconds after a restart on
         // Android, immediately elsewhere.
-        _candidate = RigBinding.Find(manager, allowSubstring: now >= _fallbackAt);
+        _candidate = RigBinding.Find(manager, allowMainCamera: now >= _fallbackAt);
         if (_waitingForLevel && _candidate is not null)
         {
             _waitingForLevel = false;
