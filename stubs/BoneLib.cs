@@ -29,9 +29,8 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color) => (ElementName, ElementColor) = (name, color);
+        protected Element(string name, Color color) => ElementName = name;
         public string ElementName { get; }
-        public Color ElementColor { get; }
         public virtual void OnSelectElement() { }
         public virtual void OnSelectLeft() { }
         public virtual void OnSelectRight() { }
@@ -39,7 +38,7 @@ namespace BoneLib.BoneMenu
 
     public sealed class PageLinkElement : Element
     {
-        public PageLinkElement(Page page) : base(page.Name, page.Color) => LinkedPage = page;
+        public PageLinkElement(Page page) : base(page.Name, default) => LinkedPage = page;
         public Page LinkedPage { get; }
     }
 
@@ -90,9 +89,8 @@ namespace BoneLib.BoneMenu
     {
         /// <summary>Null until the game's menu exists.</summary>
         public static Page Root { get; internal set; }
-        public Page(string name, Color color) => (Name, Color) = (name, color);
+        public Page(string name, Color color) => Name = name;
         public string Name { get; }
-        public Color Color { get; }
         public Page Parent { get; private set; }
         public List<Element> Elements { get; } = new();
 

@@ -194,7 +194,10 @@ namespace StandIn
                 var root = manager.transform;
                 root.position += root.rotation * new Vector3(walk.x, 0f, walk.y) * (WalkSpeed * deltaTime);
                 controls.ProcessSecondaryThumbstick(Xr.RightController.Joystick2DAxis, deltaTime);
-                manager.GetComponentInChildren<PlayerAvatarArt>().UpdateAvatarHead();
+                var art = manager.GetComponentInChildren<PlayerAvatarArt>();
+                // The avatar's animation poses the head bone before the head update hides it.
+                art.ArtRig.artHead.localPosition = art.HeadRest;
+                art.UpdateAvatarHead();
             }
             foreach (var mod in MelonMod.RegisteredMelons.ToArray()) mod.OnLateUpdate();
             if (manager != null)

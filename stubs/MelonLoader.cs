@@ -9,10 +9,9 @@ namespace MelonLoader;
 public sealed class MelonInfoAttribute : Attribute
 {
     public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
-        => (SystemType, Name, Version) = (type, name, version);
+        => (SystemType, Name) = (type, name);
     public Type SystemType { get; }
     public string Name { get; }
-    public string Version { get; }
 }
 
 [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]

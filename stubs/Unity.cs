@@ -75,7 +75,7 @@ namespace UnityEngine
 {
     public enum RuntimePlatform { WindowsPlayer = 2, Android = 11 }
     public enum StereoTargetEyeMask { None, Left, Right, Both }
-    public enum HumanBodyBones { Hips = 0, Head = 10 }
+    public enum HumanBodyBones { Head = 10 }
 
     public static class Time
     {
@@ -131,6 +131,7 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
+        public override string ToString() => $"({x:0.###}, {y:0.###}, {z:0.###})";
         internal Num.Vector3 Numerics => new(x, y, z);
         internal static Vector3 From(Num.Vector3 v) => new(v.X, v.Y, v.Z);
     }
