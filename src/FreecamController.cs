@@ -175,15 +175,15 @@ public sealed class FreecamController : MelonLoader.MelonMod
         if (_rig is { } mounted)
         {
             var binding = mounted.Binding;
-            // While mounted, only an exact camera match counts as a replacement, so a loose
-            // substring hit cannot drop the camera.
+            // While mounted, only a Headset camera counts as a replacement, so a Main Camera
+            // fallback cannot drop the camera.
             var replacement = RigBinding.FindCamera(binding.Manager, binding.Controls, allowMainCamera: false);
             if (Native.Alive(replacement) && !Native.Same(replacement, binding.Camera))
                 Reset("the game supplied a replacement headset camera");
             return;
         }
-        // Substring matching is allowed only after _fallbackAt: 5 seconds after a restart on
-        // Android, immediately elsewhere.
+        // A Main Camera is allowed only after _fallbackAt: 5 seconds after a restart on Android,
+        // immediately elsewhere.
         _candidate = RigBinding.Find(manager, allowMainCamera: now >= _fallbackAt);
         if (_waitingForLevel && _candidate is not null)
         {
