@@ -81,19 +81,12 @@ namespace Il2CppSLZ.Marrow
     {
         public const float TurnSpeed = 120f;
 
-        /// <summary>Turns the player about the up axis.</summary>
+        /// <summary>Turns the player (the rig root, this rig's parent) about the up axis.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessSecondaryThumbstick(Vector2 axis, float deltaTime)
         {
-            var root = GetComponentInParent<RigManager>().transform;
+            var root = transform.parent;
             root.rotation = Quaternion.AngleAxis(axis.x * TurnSpeed * deltaTime, Vector3.up) * root.rotation;
-        }
-
-        private T GetComponentInParent<T>() where T : class
-        {
-            for (var current = transform; current is not null; current = current.parent)
-                if (current.GetComponent<T>() is { } found) return found;
-            return null;
         }
     }
 
