@@ -402,11 +402,11 @@ public sealed class FreecamController : MelonLoader.MelonMod
     }
     internal void UpdateAvatarHead(PlayerAvatarArt? art, bool before)
     {
-        if (_avatar is null || _rig is not { } binding) return;
+        if (_avatar is null || _rig is not { } mounted) return;
         try
         {
             // Only the avatar art driven by the bound controls is touched.
-            if (!Native.Alive(art) || !Native.Same(art!._openCtrlRig, binding.Binding.Controls) || !binding.Binding.Current()) return;
+            if (!Native.Alive(art) || !Native.Same(art!._openCtrlRig, mounted.Binding.Controls) || !mounted.Binding.Current()) return;
             if (before) _avatar.BeforeHeadUpdate(); else _avatar.AfterHeadUpdate();
         }
         catch (Exception error) { Fail(error); }
