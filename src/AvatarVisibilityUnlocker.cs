@@ -112,7 +112,7 @@ internal sealed class AvatarVisibilityUnlocker
             {
                 // HeadState is a struct copied out of the list, so the updated value must be
                 // written back.
-                _heads[i] = head with { BeforeStockUpdate = new HeadPose(head.Bone) };
+                _heads[i] = head with { BeforeStockUpdate = new BonePose(head.Bone) };
             }
         }
     }
@@ -122,9 +122,9 @@ internal sealed class AvatarVisibilityUnlocker
         for (int i = 0; i < _heads.Count; i++)
         {
             HeadState head = _heads[i];
-            if (Native.Alive(head.Bone) && head.BeforeStockUpdate is HeadPose before)
+            if (Native.Alive(head.Bone) && head.BeforeStockUpdate is BonePose before)
             {
-                HeadPose after = new(head.Bone);
+                BonePose after = new(head.Bone);
                 // Clears BeforeStockUpdate so a second call without BeforeHeadUpdate cannot
                 // reapply a stale pose. The pose from the stock update is kept for Restore.
                 _heads[i] = head with { BeforeStockUpdate = null, HiddenPose = after };
@@ -225,7 +225,7 @@ internal sealed class AvatarVisibilityUnlocker
                     saved.Bone.localScale = scale;
                 }
 
-                if (saved.HiddenPose is HeadPose pose)
+                if (saved.HiddenPose is BonePose pose)
                 {
                     pose.Apply(saved.Bone);
                 }
@@ -250,9 +250,9 @@ internal sealed class AvatarVisibilityUnlocker
 
     private readonly record struct MeshState(Renderer Mesh, bool Enabled, bool Hidden, ShadowCastingMode Shadows);
 
-    private readonly record struct HeadPose(Vector3 Position, Quaternion Rotation)
+    private readonly record struct BonePose(Vector3 Position, Quaternion Rotation)
     {
-        public HeadPose(Transform bone) : this(bone.localPosition, bone.localRotation)
+        public BonePose(Transform bone) : this(bone.localPosition, bone.localRotation)
         {
         }
 
@@ -265,6 +265,6 @@ internal sealed class AvatarVisibilityUnlocker
     private readonly record struct HeadState(
         Transform Bone,
         Vector3? HiddenScale,
-        HeadPose? BeforeStockUpdate,
-        HeadPose? HiddenPose);
+        BonePose? BeforeStockUpdate,
+        BonePose? HiddenPose);
 }
