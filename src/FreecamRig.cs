@@ -20,7 +20,7 @@ internal sealed class FreecamRig
     private readonly Vector3 _hmdOrigin;
     private readonly Quaternion _savedRotation;
     private readonly Quaternion _inverseHmdYaw;
-    private readonly int _sibling;
+    private readonly int _siblingIndex;
     private GameObject? _anchor;
     private GameObject? _trackingReference;
     private Il2CppSystem.Action? _stockPoseCallback;
@@ -42,7 +42,7 @@ internal sealed class FreecamRig
         _savedPosition = _eye.localPosition;
         _savedRotation = _eye.localRotation;
         _savedScale = _eye.localScale;
-        _sibling = _eye.GetSiblingIndex();
+        _siblingIndex = _eye.GetSiblingIndex();
         _hmdOrigin = pose.Position;
         // Stores only the headset's yaw at entry, inverted. Placement composes it in so the entry
         // heading maps onto the chosen view direction.
@@ -289,7 +289,7 @@ internal sealed class FreecamRig
         else
         {
             _eye.SetParent(_originalParent, false);
-            _eye.SetSiblingIndex(_sibling);
+            _eye.SetSiblingIndex(_siblingIndex);
         }
         _eye.localPosition = _savedPosition;
         _eye.localRotation = _savedRotation;
